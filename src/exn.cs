@@ -142,5 +142,76 @@ namespace TalvoDor
             EXN_LINEJOIN_BEVEL = 2,
             EXN_LINEJOIN_UNDEF = 3
         };
+
+        /* Maps the object's own space to page space, as a PDF matrix does */
+        public struct TExnMatrix {
+            public float a, b, c, d, e, f;
+        }
+
+        /* Only the fields of colorspace hold the colour; COLOR_NONE has none */
+        public struct TExnColor {
+            public EExnColorspace colorspace;
+            public float r, g, b;
+            public float c, m, y, k;
+            public float gray;
+        }
+
+        /* Same layout as PExnLine */
+        public struct TExnLine {
+            public float width;
+            public float miterLimit;
+            public EExnLinecap cap;
+            public EExnLinejoin join;
+            public int dash_len;	/* 0 implies solid dash */
+            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 32)]
+            public float[] dash_list;
+            public float dash_phase;
+        }
+
+        public struct TExnChar {
+            public int unicode;
+            public int gid;
+            public float x, y;	/* Glyph origin on the page */
+        }
+
+        public class TExnFont {
+            public string baseName;
+            public string familyName;
+            public float size;
+        }
+
+        public class TExnText {
+            public TExnMatrix trm;
+            public TExnRect bbox;
+            public TExnColor fill_color;
+            public TExnColor stroke_color;
+            public EExnDrawMode draw_mode;
+            public TExnFont font;
+            public int length;
+            public TExnChar[] chars;
+        }
+
+        public class TExnPathCmd {
+            public EExnPathOperator op;
+            public float[] param;
+        }
+
+        public class TExnPath {
+            public TExnMatrix trm;
+            public TExnRect bbox;
+            public TExnColor fill_color;
+            public TExnColor stroke_color;
+            public EExnDrawMode draw_mode;
+            public bool even_odd;
+            public int cmd_len;
+            public TExnPathCmd[] cmd;
+        }
+
+        public class TExnPict {
+            public int x, y;	/* Top-left in the page image */
+            public int width, height;
+            public int n;	/* Bytes per pixel */
+            public byte[] samples;
+        }
     }
 }

@@ -1,10 +1,177 @@
+using System;
+using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using System.Security.Permissions;
+using System.Text;
 using TalvoDor.PdfExtractorN;
 
 namespace TalvoDor.PDFStructure
 {
+	/// <summary>
+	/// スタンプやページの枠（x, y は左下、ページ座標系）
+	/// </summary>
+	public class StampBoundary
+	{
+		public float x;
+		public float y;
+		public float w;
+		public float h;
+
+		public StampBoundary(float x, float y, float w, float h)
+		{
+			this.x = x;
+			this.y = y;
+			this.w = w;
+			this.h = h;
+		}
+	}
+
+	/// <summary>
+	/// verbose 通知で渡されるスタンプ情報
+	/// </summary>
+	public class StampInfo
+	{
+		public int page_num;
+		public int page_rotate;
+		public StampBoundary page;
+		public string stamp_name;
+		public StampLayer stamp_layer;
+		public StampBoundary stamp;
+	}
+
+	/// <summary>
+	/// ネイティブライブラリ PdfStructure.dll の呼び出し口。プロセスに一つの状態を共有する。
+	/// </summary>
+	public class Structure
+	{
+		const string DLL = "PdfStructure.dll";
+
+		protected bool _disposed;
+
+		protected delegate void verboseCallback(IntPtr info);
+
+		// The native side keeps calling the last callback handed over, so the delegate must stay
+		// reachable.
+		static verboseCallback _verbose;
+
+		static bool _resolverAdded;
+
+		PdfExtractor _extractor;
+
+		/// <summary>
+		/// このインスタンスのページオブジェクト抽出器（初回使用時に作成）
+		/// </summary>
+		public PdfExtractor Extractor
+		{
+			get
+			{
+				if (_extractor == null)
+				{
+					_extractor = new PdfExtractor();
+				}
+				return _extractor;
+			}
+		}
+
+		/// <summary>
+		/// Loads the native library from the folder beside the assembly named for the process
+		/// architecture (x64, arm64 ...). The resolver is registered once per process.
+		/// </summary>
+		protected static void AddUnmanagedDllDir()
+		{
+			lock (typeof(Structure))
+			{
+				if (_resolverAdded)
+				{
+					return;
+				}
+				Assembly asm = typeof(Structure).Assembly;
+				string dir = Path.Combine(Path.GetDirectoryName(asm.Location),
+					RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant());
+				NativeLibrary.SetDllImportResolver(asm, (name, assembly, path) =>
+				{
+					string file = Path.Combine(dir, name);
+					return File.Exists(file) ? NativeLibrary.Load(file) : IntPtr.Zero;
+				});
+				_resolverAdded = true;
+			}
+		}
+
+		protected virtual void Dispose(bool disposing)
+		{
+			if (disposing && !_disposed)
+			{
+				MlpUninitialize();
+			}
+			_disposed = true;
+		}
+
+		[DllImport(DLL)] protected static extern int MlpInitializeA(string license);
+		[DllImport(DLL)] protected static extern void MlpUninitialize();
+		[DllImport(DLL)] protected static extern int MlpAddLicenseA(string license);
+		[DllImport(DLL)] protected static extern void MlpShowLicenseInfo();
+		[DllImport(DLL)] protected static extern int MlpLicenseInfoStrA(StringBuilder info, int size);
+		[DllImport(DLL)] protected static extern int MlpGetLicenseError();
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpLoadInitFileW(string fileName);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpLoadInitDataW(string xmlData, int dataLen);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpOpenDocW(string fileName, string password);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpOpenDoc0W(string fileName, string ownerPassword, string userPassword);
+		[DllImport(DLL)] protected static extern int MlpOpenNewDoc(int width, int height, int rotate, IntPtr reserved);
+		[DllImport(DLL)] protected static extern int MlpOpenMemDocA(byte[] data, uint len, string password);
+		[DllImport(DLL)] protected static extern int MlpOpenMemDoc0A(byte[] data, uint len, string ownerPassword, string userPassword);
+		[DllImport(DLL)] protected static extern void MlpCloseDoc();
+		[DllImport(DLL)] protected static extern int MlpPageCount();
+		[DllImport(DLL)] protected static extern int MlpUseCMS();
+		[DllImport(DLL)] protected static extern int MlpUnuseCMS();
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetRGBProfileW(string fileName);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetCMYKProfileW(string fileName);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetGrayProfileW(string fileName);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpCreatePictW(int pageNumber, string outputFilePath);
+		[DllImport(DLL)] protected static extern int MlpGetDocumentInfo(int opt, out int data);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpGetDocumentInfo(int opt, StringBuilder data);
+		[DllImport(DLL)] protected static extern int MlpGetLibraryInfo(int opt, out int data);
+		[DllImport(DLL)] protected static extern int MlpGetPicturePixel(int pageNum, out int x, out int y);
+		[DllImport(DLL)] protected static extern int MlpGetPicturePixelX(int pageNum);
+		[DllImport(DLL)] protected static extern int MlpGetPicturePixelY(int pageNum);
+		[DllImport(DLL)] protected static extern int MlpSetPicture(int opt);
+		[DllImport(DLL, EntryPoint = "MlpSetPictureInt")] protected static extern int MlpSetPicture(int opt, int val);
+		[DllImport(DLL, EntryPoint = "MlpSetPictureDouble")] protected static extern int MlpSetPicture(int opt, double val);
+		[DllImport(DLL, EntryPoint = "MlpSetPictureInt2")] protected static extern int MlpSetPicture(int opt, int val1, int val2);
+		[DllImport(DLL, EntryPoint = "MlpSetPictureCallback")] static extern int MlpSetPictureCallback(int opt, verboseCallback cb);
+		[DllImport(DLL)] protected static extern int MlpSetPictureRGB();
+		[DllImport(DLL)] protected static extern int MlpSetPictureCMYK();
+		[DllImport(DLL)] protected static extern int MlpSetPictureGray();
+		[DllImport(DLL)] protected static extern int MlpSetPictureDither();
+		[DllImport(DLL)] protected static extern int MlpSetPictureBW();
+		[DllImport(DLL)] protected static extern int MlpSetPictureTransparent();
+		[DllImport(DLL)] protected static extern int MlpSetPictureUntransparent();
+		[DllImport(DLL)] protected static extern int MlpGetPageRotation(int pageNum, out int rotate);
+		[DllImport(DLL)] protected static extern int MlpGetPageBoundary(int pageNum, int kind, out float userUnit, out float left, out float bottom, out float right, out float top);
+		[DllImport(DLL)] protected static extern int MlpGetPageRawBoundary(int pageNum, int kind, out float userUnit, out float left, out float bottom, out float right, out float top);
+		[DllImport(DLL)] protected static extern int MlpMemoryState(out ulong load, out ulong total, out ulong avail);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetStampFileW(string filePath);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetStampDataW(string data, UInt32 length);
+		[DllImport(DLL)] protected static extern int MlpPaintStamp();
+		[DllImport(DLL)] protected static extern int MlpResetStamp();
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpPaintStampNameW(string name);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpPaintStampNamePosW(string name, float xPos, float yPos);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpPaintStampFileW(string filePath);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpPaintStampDataW(string data, UInt32 length);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetStampSingleFileW(string filePath);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetStampSingleDataW(string data, UInt32 length);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpPaintStampSingleFileW(string filePath);
+		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSavePDFW(string filePath);
+
+		protected static int MlpSetPicture(int opt, verboseCallback cb)
+		{
+			_verbose = cb;
+			return MlpSetPictureCallback(opt, cb);
+		}
+	}
+
 	/// <summary>
 	/// MediaBox
 	/// </summary>

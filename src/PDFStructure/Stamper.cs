@@ -165,7 +165,10 @@ namespace TalvoDor.PDFStructure {
 		}
 
 		public void Dispose()
-		{}
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
 
 		public int Initialize(string license) {
 			return MlpInitializeA(license);
@@ -283,10 +286,11 @@ namespace TalvoDor.PDFStructure {
 		public int GetDocumentInfo(DocumentOpt opt, out string d) {
 			int length;
 
-			// This takes two steps: the first call returns the needed length, and the second fills
-			// a buffer of that size. If the length is below 1, the result is an empty string
-			// together with the first call's code.
-			int ret = MlpGetDocumentInfo(1217, out length);
+			// The first call selects the item, the next returns the needed length, and the last
+			// fills a buffer of that size. If the length is below 1, the result is an empty string
+			// together with the code of the call before.
+			int ret = MlpGetDocumentInfo((int)opt, out length);
+			if (ret == 0) ret = MlpGetDocumentInfo(1217, out length);
 			if(length < 1) {
 				d = "";
 				return ret;

@@ -1,15 +1,18 @@
 /*
  * Stand-in for the native engine PdfStructure.dll, which can't be had here.
  * Written in C on MuPDF: it opens, reads, renders, stamps and walks PDFs with MuPDF and computes
- * every answer from the document it is given. It holds one process-wide state, as the .NET wrapper
+ * every answer from the document it is given; colour management goes through Little CMS, as this
+ * MuPDF build has none. It holds one process-wide state, as the .NET wrapper
  * assumes, and accepts no licence key, ever. Built as an ELF shared object named PdfStructure.dll.
  */
 #include <mupdf/fitz.h>
 #include <mupdf/pdf.h>
+#include <lcms2.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 #include <sys/sysinfo.h>
 #include <unistd.h>
 
@@ -31,6 +34,16 @@ static pdf_document *doc;
 static int doc_needs_password;
 static int glyph_not_found;
 static char *doc_text;			/* the document info text selected last, UTF-8 */
+
+/* Picture settings; mode is the PictureOpt code of the pixel mode, box the BoundaryBox used. */
+struct picture {
+	double xdpi, ydpi;
+	int px, py, box, mode, threshold, transparent, quality, cms, verbose;
+	void (*callback)(void *info);
+};
+static const struct picture picture_defaults = { 72, 72, 0, 0, 1, 0, 128, 0, 75, 0, 0, NULL };
+static struct picture pic = { 72, 72, 0, 0, 1, 0, 128, 0, 75, 0, 0, NULL };
+static cmsHPROFILE profiles[3];	/* RGB, gray, CMYK */
 static int thread_split_page, thread_split_page_count = 1, thread_each_page, thread_each_page_count = 1;
 
 #define NEED_INIT() do { if (!initialized) return MLP_NOT_INITIALIZED; } while (0)
@@ -112,12 +125,17 @@ void MlpUninitialize(void)
 	if (!initialized)
 		return;
 	MlpCloseDoc();
+	for (int i = 0; i < 3; i++)
+		if (profiles[i])
+			cmsCloseProfile(profiles[i]);
 	fz_drop_context(ctx);
 	ctx = NULL;
 	initialized = 0;
 	license_error = 0;
 	thread_split_page = thread_each_page = 0;
 	thread_split_page_count = thread_each_page_count = 1;
+	pic = picture_defaults;
+	memset(profiles, 0, sizeof profiles);
 }
 
 int MlpGetLibraryInfo(int opt, int *data)
@@ -207,23 +225,35 @@ static int open_bytes(const unsigned char *data, size_t len, const char *pw1, co
 	return ret;
 }
 
-static int open_file(const char *path, const char *pw1, const char *pw2)
+/* The whole file in a malloc'd buffer, NUL-terminated; NULL when it can't be read. */
+static char *read_file(const char *path, size_t *len)
 {
 	FILE *f = path ? fopen(path, "rb") : NULL;
-	unsigned char *data = NULL;
-	size_t len = 0, n;
-	int ret;
+	char *data = NULL;
+	size_t n;
 	if (!f)
-		return MLP_FILE_OPEN_ERROR;
-	for (;;) {
-		data = realloc(data, len + 65536);
-		n = fread(data + len, 1, 65536, f);
-		len += n;
+		return NULL;
+	for (*len = 0;; *len += n) {
+		data = realloc(data, *len + 65537);
+		n = fread(data + *len, 1, 65536, f);
 		if (n < 65536)
 			break;
 	}
-	ret = ferror(f) ? MLP_FILE_OPEN_ERROR : open_bytes(data, len, pw1, pw2);
+	*len += n;
+	data[*len] = 0;
+	if (ferror(f)) {
+		free(data);
+		data = NULL;
+	}
 	fclose(f);
+	return data;
+}
+
+static int open_file(const char *path, const char *pw1, const char *pw2)
+{
+	size_t len;
+	char *data = read_file(path, &len);
+	int ret = data ? open_bytes((unsigned char *)data, len, pw1, pw2) : MLP_FILE_OPEN_ERROR;
 	free(data);
 	return ret;
 }
@@ -461,10 +491,336 @@ int MlpGetPageRawBoundary(int n, int kind, float *uu, float *l, float *b, float 
 
 /* ---------------------------------------------------------------- picture settings */
 
-int MlpSetPictureInt(int opt, int v)
+/* The option numbers of PictureOpt; the ones without an effect here are kept as accepted. */
+static int picture_option(int o)
+{
+	return (o >= 0 && o <= 33) || (o >= 36 && o <= 38) || (o >= 43 && o <= 45) || o == 47 || o == 48
+		|| (o >= 51 && o <= 58) || (o >= 60 && o <= 63) || (o >= 101 && o <= 105) || (o >= 301 && o <= 304)
+		|| o == 501 || o == 502 || (o >= 1001 && o <= 1007) || (o >= 1101 && o <= 1104);
+}
+
+int MlpSetPicture(int opt)
 {
 	NEED_INIT();
-	if (opt >= 102 && opt <= 105)
-		return set_thread_option(opt, v);
-	return MLP_INVALID_CMD;
+	if ((opt >= 0 && opt <= 3) || opt == 36)
+		pic.mode = opt;
+	else if (opt >= 20 && opt <= 24)
+		pic.box = opt - 20;
+	else if (opt == 63)
+		pic.transparent = 1;
+	else if (opt == 502)
+		pic.verbose = 0;
+	else if (!picture_option(opt))
+		return MLP_INVALID_CMD;
+	return MLP_NO_ERROR;
 }
+
+int MlpSetPictureDouble(int opt, double v)
+{
+	NEED_INIT();
+	if (opt >= 11 && opt <= 13) {
+		if (v < 30 || v >= 1220)
+			return MLP_INVALID_RESOLUTION;
+		if (opt != 13)
+			pic.xdpi = v;
+		if (opt != 12)
+			pic.ydpi = v;
+		return MLP_NO_ERROR;
+	}
+	switch (opt) {
+	case 10:
+		if (v < 9 || v > 100)
+			return MLP_INVALID_QUALITY;
+		pic.quality = v;
+		return MLP_NO_ERROR;
+	case 25: case 26: case 32:
+		if (v < 0 || (opt == 32 && v > 255))
+			return MLP_INVALID_ARG_VALUE;
+		*(opt == 25 ? &pic.px : opt == 26 ? &pic.py : &pic.threshold) = v;
+		return MLP_NO_ERROR;
+	case 63:
+		pic.transparent = v != 0;
+		return MLP_NO_ERROR;
+	case 102: case 103: case 104: case 105:
+		return set_thread_option(opt, v);
+	}
+	return MlpSetPicture(opt);
+}
+
+int MlpSetPictureInt(int opt, int v)
+{
+	return MlpSetPictureDouble(opt, v);
+}
+
+int MlpSetPictureInt2(int opt, int x, int y)
+{
+	NEED_INIT();
+	if (opt != 47)
+		return MLP_INVALID_CMD;
+	if (x < 0 || y < 0)
+		return MLP_INVALID_ARG_VALUE;
+	pic.px = x;
+	pic.py = y;
+	return MLP_NO_ERROR;
+}
+
+int MlpSetPictureRGB(void) { return MlpSetPicture(0); }
+int MlpSetPictureGray(void) { return MlpSetPicture(1); }
+int MlpSetPictureDither(void) { return MlpSetPicture(2); }
+int MlpSetPictureBW(void) { return MlpSetPicture(3); }
+int MlpSetPictureCMYK(void) { return MlpSetPicture(36); }
+int MlpSetPictureTransparent(void) { return MlpSetPicture(63); }
+int MlpSetPictureUntransparent(void) { return MlpSetPictureInt(63, 0); }
+
+/* ---------------------------------------------------------------- init settings */
+
+/* Parses XML text; NULL when it isn't well formed or its root element isn't `root`. */
+static fz_xml *parse_xml(const char *text, size_t len, const char *root)
+{
+	fz_xml *xml = NULL;
+	fz_buffer *buf = NULL;
+	fz_var(xml);
+	fz_var(buf);
+	fz_try(ctx) {
+		buf = fz_new_buffer_from_copied_data(ctx, (const unsigned char *)text, len);
+		xml = fz_parse_xml(ctx, buf, 0);
+	}
+	fz_always(ctx)
+		fz_drop_buffer(ctx, buf);
+	fz_catch(ctx)
+		return NULL;
+	if (!fz_xml_is_tag(fz_xml_root(xml), root)) {
+		fz_drop_xml(ctx, xml);
+		return NULL;
+	}
+	return xml;
+}
+
+static int load_init(const char *text, size_t len)
+{
+	fz_xml *xml = text ? parse_xml(text, len, "init") : NULL, *item;
+	int ret = MLP_NO_ERROR, r;
+	if (!xml)
+		return MLP_INIT_FILE_OPEN_ERROR;
+	for (item = fz_xml_find_down(fz_xml_root(xml), "picture"); item; item = fz_xml_find_next(item, "picture")) {
+		const char *opt = fz_xml_att(item, "option"), *v = fz_xml_att(item, "value");
+		if (!opt || !v)
+			r = MLP_INIT_FILE_OPEN_ERROR;
+		else if (strchr(v, '.'))
+			r = MlpSetPictureDouble(atoi(opt), atof(v));
+		else
+			r = MlpSetPictureInt(atoi(opt), atoi(v));
+		if (r && !ret)
+			ret = r;
+	}
+	fz_drop_xml(ctx, xml);
+	return ret;
+}
+
+int MlpLoadInitFileW(const uint16_t *path)
+{
+	char *p = utf8(path, -1), *text;
+	size_t len = 0;
+	int ret;
+	NEED_INIT();
+	text = read_file(p, &len);
+	ret = load_init(text, len);
+	free(text);
+	free(p);
+	return ret;
+}
+
+int MlpLoadInitDataW(const uint16_t *xml, int len)
+{
+	char *text = utf8(xml, len);
+	int ret;
+	NEED_INIT();
+	ret = load_init(text, text ? strlen(text) : 0);
+	free(text);
+	return ret;
+}
+
+/* ---------------------------------------------------------------- rendering */
+
+/* The picture's size for page n and the matrix from PDF user space to its pixels. */
+static int picture_size(int n, int *w, int *h, fz_matrix *m)
+{
+	fz_rect box, t;
+	int rotate;
+	NEED_PAGE(n);
+	page_box(page_obj(n), pic.box, 1, &box);
+	MlpGetPageRotation(n, &rotate);
+	*m = fz_concat(fz_make_matrix(1, 0, 0, -1, -box.x0, box.y1), fz_rotate(rotate));
+	t = fz_transform_rect(box, *m);
+	*w = pic.px ? pic.px : (int)((t.x1 - t.x0) * pic.xdpi / 72 + 0.5);
+	*h = pic.py ? pic.py : (int)((t.y1 - t.y0) * pic.ydpi / 72 + 0.5);
+	if (*w > 65535 || *h > 65535)
+		return MLP_TOO_LARGE_PIXEL;
+	if (*w < 1 || *h < 1)
+		return MLP_INVALID_CANVAS_SIZE;
+	*m = fz_concat(fz_concat(*m, fz_translate(-t.x0, -t.y0)), fz_scale(*w / (t.x1 - t.x0), *h / (t.y1 - t.y0)));
+	return MLP_NO_ERROR;
+}
+
+int MlpGetPicturePixel(int n, int *x, int *y)
+{
+	fz_matrix m;
+	return picture_size(n, x, y, &m);
+}
+
+int MlpGetPicturePixelX(int n)
+{
+	int x, y, ret = MlpGetPicturePixel(n, &x, &y);
+	return ret ? ret : x;
+}
+
+int MlpGetPicturePixelY(int n)
+{
+	int x, y, ret = MlpGetPicturePixel(n, &x, &y);
+	return ret ? ret : y;
+}
+
+/* The matrix to hand pdf_run_page so that m applies to PDF user space. */
+static fz_matrix run_matrix(pdf_page *page, fz_matrix m)
+{
+	fz_rect media;
+	fz_matrix page_ctm;
+	pdf_page_transform(ctx, page, &media, &page_ctm);
+	return fz_concat(fz_invert_matrix(page_ctm), m);
+}
+
+#define CMS_FORMAT(space, n, alpha) (COLORSPACE_SH(space) | CHANNELS_SH(n) | BYTES_SH(1) | EXTRA_SH(alpha))
+
+/* Converts the pixels of src (sRGB or gray of gamma 2.2) into dst, in the colour space of profile. */
+static void convert_pixels(fz_pixmap *src, fz_pixmap *dst, cmsHPROFILE profile)
+{
+	int a = src->alpha, gray = src->n - a == 1;
+	cmsToneCurve *gamma = cmsBuildGamma(NULL, 2.2);
+	cmsHPROFILE from = gray ? cmsCreateGrayProfile(cmsD50_xyY(), gamma) : cmsCreate_sRGBProfile();
+	cmsUInt32Number to = cmsGetColorSpace(profile) == cmsSigCmykData ? CMS_FORMAT(PT_CMYK, 4, a)
+		: gray ? CMS_FORMAT(PT_GRAY, 1, a) : CMS_FORMAT(PT_RGB, 3, a);
+	cmsHTRANSFORM t = cmsCreateTransform(from, gray ? CMS_FORMAT(PT_GRAY, 1, a) : CMS_FORMAT(PT_RGB, 3, a),
+		profile, to, INTENT_RELATIVE_COLORIMETRIC, cmsFLAGS_COPY_ALPHA);
+	if (t) {
+		cmsDoTransformLineStride(t, src->samples, dst->samples, src->w, src->h, src->stride, dst->stride, 0, 0);
+		cmsDeleteTransform(t);
+	}
+	cmsCloseProfile(from);
+	cmsFreeToneCurve(gamma);
+}
+
+static const unsigned char bayer[16] = { 0, 8, 2, 10, 12, 4, 14, 6, 3, 11, 1, 9, 15, 7, 13, 5 };
+
+int MlpCreatePictW(int n, const uint16_t *path)
+{
+	char *p = utf8(path, -1);
+	const char *ext = p ? strrchr(p, '.') : NULL;
+	int gray = pic.mode >= 1 && pic.mode <= 3, cmyk = pic.mode == 36, png, w, h, ret, x, y;
+	fz_colorspace *cs;
+	fz_pixmap *pix = NULL, *out = NULL;
+	fz_device *dev = NULL;
+	pdf_page *page = NULL;
+	fz_matrix m;
+	cmsHPROFILE target;
+
+	if (!initialized || !p || !*p) {
+		free(p);
+		return initialized ? MLP_NO_OUTPUT_FILE : MLP_NOT_INITIALIZED;
+	}
+	png = ext && !strcasecmp(ext, ".png");
+	ret = picture_size(n, &w, &h, &m);
+	if (!ret && !(png && !cmyk) && !(ext && !strcasecmp(ext, ".pam")))
+		ret = MLP_INVALID_PICTURE_TYPE;
+	if (ret) {
+		free(p);
+		return ret;
+	}
+	/* Through a profile, the page is drawn in sRGB (or gray of gamma 2.2) and converted into it. */
+	target = pic.cms ? profiles[cmyk ? 2 : gray ? 1 : 0] : NULL;
+	cs = cmyk && !target ? fz_device_cmyk(ctx) : gray ? fz_device_gray(ctx) : fz_device_rgb(ctx);
+	fz_var(pix); fz_var(dev); fz_var(page);
+	fz_try(ctx) {
+		page = pdf_load_page(ctx, doc, n - 1);
+		pix = fz_new_pixmap(ctx, cs, w, h, NULL, pic.transparent);
+		if (pic.transparent)
+			fz_clear_pixmap(ctx, pix);
+		else
+			fz_clear_pixmap_with_value(ctx, pix, 255);
+		dev = fz_new_draw_device(ctx, fz_identity, pix);
+		pdf_run_page(ctx, page, dev, run_matrix(page, m), NULL);
+		fz_close_device(ctx, dev);
+		if (target) {
+			out = cmyk ? fz_new_pixmap(ctx, fz_device_cmyk(ctx), w, h, NULL, pic.transparent) : fz_keep_pixmap(ctx, pix);
+			convert_pixels(pix, out, target);
+			fz_drop_pixmap(ctx, pix);
+			pix = out;
+		}
+		if (pic.mode == 2 || pic.mode == 3)
+			for (y = 0; y < h; y++)
+				for (x = 0; x < w; x++) {
+					unsigned char *v = pix->samples + y * pix->stride + x * pix->n;
+					int level = pic.mode == 3 ? pic.threshold : bayer[(y & 3) * 4 + (x & 3)] * 16 + 8;
+					*v = *v < level ? 0 : 255;
+				}
+		if (png)
+			fz_save_pixmap_as_png(ctx, pix, p);
+		else
+			fz_save_pixmap_as_pam(ctx, pix, p);
+	}
+	fz_always(ctx) {
+		fz_drop_device(ctx, dev);
+		fz_drop_pixmap(ctx, pix);
+		fz_drop_page(ctx, (fz_page *)page);
+		free(p);
+	}
+	fz_catch(ctx)
+		return MLP_FILE_COULDNT_CREATE;
+	return MLP_NO_ERROR;
+}
+
+/* ---------------------------------------------------------------- colour management */
+
+int MlpUseCMS(void)
+{
+	NEED_INIT();
+	pic.cms = 1;
+	return MLP_NO_ERROR;
+}
+
+int MlpUnuseCMS(void)
+{
+	NEED_INIT();
+	if (!pic.cms)
+		return MLP_CMS_IS_UNUSED;
+	pic.cms = 0;
+	return MLP_NO_ERROR;
+}
+
+static int set_profile(const uint16_t *path, int which, const char *space)
+{
+	char *p = utf8(path, -1), *data;
+	size_t len = 0;
+	cmsHPROFILE h = NULL;
+	int ret = MLP_INVALID_COLOR_PROFILE;
+	NEED_INIT();
+	data = read_file(p, &len);
+	free(p);
+	if (!data)
+		return MLP_COLOR_PROFILE_NOT_FOUND;
+	if (len >= 128 && !memcmp(data + 36, "acsp", 4) && !memcmp(data + 16, space, 4)) {
+		if ((unsigned char)data[8] > 4)
+			ret = MLP_INVALID_VER_COLOR_PROFILE;
+		else if ((h = cmsOpenProfileFromMem(data, len)) != NULL) {
+			if (profiles[which])
+				cmsCloseProfile(profiles[which]);
+			profiles[which] = h;
+			ret = MLP_NO_ERROR;
+		}
+	}
+	free(data);
+	return ret;
+}
+
+int MlpSetRGBProfileW(const uint16_t *path) { return set_profile(path, 0, "RGB "); }
+int MlpSetGrayProfileW(const uint16_t *path) { return set_profile(path, 1, "GRAY"); }
+int MlpSetCMYKProfileW(const uint16_t *path) { return set_profile(path, 2, "CMYK"); }

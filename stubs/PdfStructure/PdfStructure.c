@@ -119,12 +119,14 @@ void MlpShowLicenseInfo(void)
 }
 
 void MlpCloseDoc(void);
+static void free_all_stamps(void);
 
 void MlpUninitialize(void)
 {
 	if (!initialized)
 		return;
 	MlpCloseDoc();
+	free_all_stamps();
 	for (int i = 0; i < 3; i++)
 		if (profiles[i])
 			cmsCloseProfile(profiles[i]);
@@ -824,3 +826,355 @@ static int set_profile(const uint16_t *path, int which, const char *space)
 int MlpSetRGBProfileW(const uint16_t *path) { return set_profile(path, 0, "RGB "); }
 int MlpSetGrayProfileW(const uint16_t *path) { return set_profile(path, 1, "GRAY"); }
 int MlpSetCMYKProfileW(const uint16_t *path) { return set_profile(path, 2, "CMYK"); }
+
+/* ---------------------------------------------------------------- stamps */
+
+struct stamp {
+	char name[128];
+	int page;			/* 0: every page */
+	int layer;			/* 13 annotation, 14 foreground, 15 background */
+	float x, y, w, h, size, color[3];
+	char *text;
+};
+struct stamp_set {
+	int n;
+	struct stamp *v;
+};
+static struct stamp_set stamps, single_stamps;
+
+/* The record the verbose callback receives. */
+struct stamp_info {
+	int page_num, page_rotate;
+	float page_x, page_y, page_w, page_h;
+	int stamp_layer;
+	char stamp_name[128];
+	float stamp_x, stamp_y, stamp_w, stamp_h;
+};
+
+static void free_stamps(struct stamp_set *set)
+{
+	int i;
+	for (i = 0; i < set->n; i++)
+		free(set->v[i].text);
+	free(set->v);
+	set->n = 0;
+	set->v = NULL;
+}
+
+static void free_all_stamps(void)
+{
+	free_stamps(&stamps);
+	free_stamps(&single_stamps);
+}
+
+static float attr(fz_xml *item, const char *name, float dflt)
+{
+	const char *v = fz_xml_att(item, name);
+	return v ? atof(v) : dflt;
+}
+
+/* Parses <stamps><stamp .../>...</stamps> into set; MLP_INVALID_DATA when it isn't such XML. */
+static int parse_stamps(const char *text, size_t len, struct stamp_set *set)
+{
+	fz_xml *xml = text ? parse_xml(text, len, "stamps") : NULL, *item;
+	const char *layer, *color;
+	unsigned rgb;
+	if (!xml)
+		return MLP_INVALID_DATA;
+	set->n = 0;
+	set->v = NULL;
+	for (item = fz_xml_find_down(fz_xml_root(xml), "stamp"); item; item = fz_xml_find_next(item, "stamp")) {
+		struct stamp *st;
+		set->v = realloc(set->v, (set->n + 1) * sizeof *set->v);
+		st = &set->v[set->n++];
+		fz_strlcpy(st->name, fz_xml_att(item, "name") ? fz_xml_att(item, "name") : "", sizeof st->name);
+		st->page = attr(item, "page", 0);
+		layer = fz_xml_att(item, "layer");
+		st->layer = layer && !strcmp(layer, "annotation") ? 13 : layer && !strcmp(layer, "background") ? 15 : 14;
+		st->x = attr(item, "x", 0);
+		st->y = attr(item, "y", 0);
+		st->w = attr(item, "width", 0);
+		st->h = attr(item, "height", 0);
+		st->size = attr(item, "size", 12);
+		color = fz_xml_att(item, "color");
+		rgb = color ? strtoul(color, NULL, 16) : 0;
+		st->color[0] = (rgb >> 16 & 255) / 255.0f;
+		st->color[1] = (rgb >> 8 & 255) / 255.0f;
+		st->color[2] = (rgb & 255) / 255.0f;
+		st->text = strdup(fz_xml_att(item, "text") ? fz_xml_att(item, "text") : "");
+	}
+	fz_drop_xml(ctx, xml);
+	return MLP_NO_ERROR;
+}
+
+static int load_stamps_file(const uint16_t *path, struct stamp_set *set)
+{
+	char *p = utf8(path, -1), *text;
+	size_t len = 0;
+	int ret;
+	text = read_file(p, &len);
+	ret = text ? parse_stamps(text, len, set) : MLP_FILE_OPEN_ERROR;
+	free(text);
+	free(p);
+	return ret;
+}
+
+static int load_stamps_data(const uint16_t *xml, unsigned len, struct stamp_set *set)
+{
+	char *text = utf8(xml, len);
+	int ret = parse_stamps(text, text ? strlen(text) : 0, set);
+	free(text);
+	return ret;
+}
+
+/* Puts the stamp's text, in Helvetica and its colour, centred in its box at x, y as page content. */
+static void paint_content(pdf_obj *page, struct stamp *st, float x, float y)
+{
+	pdf_obj *res = pdf_dict_get_inheritable(ctx, page, PDF_NAME(Resources)), *fonts, *font, *contents, *list;
+	fz_font *helv = fz_new_base14_font(ctx, "Helvetica");
+	fz_buffer *buf = fz_new_buffer(ctx, 256);
+	float width = 0;
+	int c, i;
+	const char *s;
+
+	if (!pdf_dict_get(ctx, page, PDF_NAME(Resources))) {
+		res = res ? pdf_copy_dict(ctx, res) : pdf_new_dict(ctx, doc, 1);
+		pdf_dict_put_drop(ctx, page, PDF_NAME(Resources), res);
+	}
+	fonts = pdf_dict_get(ctx, res, PDF_NAME(Font));
+	if (!fonts)
+		fonts = pdf_dict_put_dict(ctx, res, PDF_NAME(Font), 1);
+	if (!pdf_dict_gets(ctx, fonts, "StampHelv")) {
+		font = pdf_add_new_dict(ctx, doc, 4);
+		pdf_dict_put(ctx, font, PDF_NAME(Type), PDF_NAME(Font));
+		pdf_dict_put(ctx, font, PDF_NAME(Subtype), PDF_NAME(Type1));
+		pdf_dict_put_name(ctx, font, PDF_NAME(BaseFont), "Helvetica");
+		pdf_dict_put(ctx, font, PDF_NAME(Encoding), PDF_NAME(WinAnsiEncoding));
+		pdf_dict_puts_drop(ctx, fonts, "StampHelv", font);
+	}
+
+	for (s = st->text; *s; width += fz_advance_glyph(ctx, helv, fz_encode_character(ctx, helv, c), 0) * st->size)
+		s += fz_chartorune(&c, s);
+	fz_drop_font(ctx, helv);
+	fz_append_printf(ctx, buf, "%sq %g %g %g rg BT /StampHelv %g Tf %g %g Td (", st->layer == 14 ? "Q\n" : "",
+		st->color[0], st->color[1], st->color[2], st->size, x + (st->w - width) / 2, y + (st->h - st->size * 0.7f) / 2);
+	for (s = st->text; *s; ) {
+		s += fz_chartorune(&c, s);
+		if (c == '(' || c == ')' || c == '\\')
+			fz_append_byte(ctx, buf, '\\');
+		fz_append_byte(ctx, buf, c < 256 ? c : '?');
+	}
+	fz_append_string(ctx, buf, ") Tj ET Q\n");
+
+	/* Foreground: after the page's content, wrapped in q/Q; background: before it. */
+	contents = pdf_dict_get(ctx, page, PDF_NAME(Contents));
+	list = pdf_new_array(ctx, doc, 4);
+	if (st->layer == 14) {
+		fz_buffer *q = fz_new_buffer_from_copied_data(ctx, (const unsigned char *)"q\n", 2);
+		pdf_array_push_drop(ctx, list, pdf_add_stream(ctx, doc, q, NULL, 0));
+		fz_drop_buffer(ctx, q);
+	} else
+		pdf_array_push_drop(ctx, list, pdf_add_stream(ctx, doc, buf, NULL, 0));
+	if (pdf_is_array(ctx, contents))
+		for (i = 0; i < pdf_array_len(ctx, contents); i++)
+			pdf_array_push(ctx, list, pdf_array_get(ctx, contents, i));
+	else if (contents)
+		pdf_array_push(ctx, list, contents);
+	if (st->layer == 14)
+		pdf_array_push_drop(ctx, list, pdf_add_stream(ctx, doc, buf, NULL, 0));
+	pdf_dict_put_drop(ctx, page, PDF_NAME(Contents), list);
+	fz_drop_buffer(ctx, buf);
+}
+
+/* A FreeText annotation with the stamp's text in its box at x, y. */
+static void paint_annotation(int n, struct stamp *st, float x, float y)
+{
+	pdf_page *page = pdf_load_page(ctx, doc, n - 1);
+	pdf_annot *annot = NULL;
+	fz_rect media;
+	fz_matrix page_ctm;
+	fz_try(ctx) {
+		pdf_page_transform(ctx, page, &media, &page_ctm);
+		annot = pdf_create_annot(ctx, page, PDF_ANNOT_FREE_TEXT);
+		pdf_set_annot_rect(ctx, annot, fz_transform_rect(fz_make_rect(x, y, x + st->w, y + st->h), page_ctm));
+		pdf_set_annot_contents(ctx, annot, st->text);
+		pdf_set_annot_default_appearance(ctx, annot, "Helv", st->size, 3, st->color);
+		pdf_update_annot(ctx, annot);
+	}
+	fz_always(ctx) {
+		pdf_drop_annot(ctx, annot);
+		fz_drop_page(ctx, (fz_page *)page);
+	}
+	fz_catch(ctx)
+		fz_rethrow(ctx);
+}
+
+/* Paints the stamps of set named name (all when NULL), at pos when given; MLP_INVALID_ARG_VALUE when none is so named. */
+static int paint_stamps(struct stamp_set *set, const char *name, const float *pos)
+{
+	int i, n, count = pdf_count_pages(ctx, doc), found = 0;
+	for (i = 0; i < set->n; i++) {
+		struct stamp *st = &set->v[i];
+		if (name && strcmp(name, st->name))
+			continue;
+		found = 1;
+		for (n = st->page ? st->page : 1; n <= (st->page ? st->page : count); n++) {
+			struct stamp_info info = { n };
+			fz_rect crop;
+			float x = pos ? pos[0] : st->x, y = pos ? pos[1] : st->y;
+			if (n < 1 || n > count)
+				return MLP_INVALID_PAGE_NUMBER;
+			fz_try(ctx) {
+				if (st->layer == 13)
+					paint_annotation(n, st, x, y);
+				else
+					paint_content(page_obj(n), st, x, y);
+			}
+			fz_catch(ctx)
+				return MLP_INVALID_DATA;
+			if (pic.verbose && pic.callback) {
+				MlpGetPageRotation(n, &info.page_rotate);
+				page_box(page_obj(n), 1, 1, &crop);
+				info.page_x = crop.x0;
+				info.page_y = crop.y0;
+				info.page_w = crop.x1 - crop.x0;
+				info.page_h = crop.y1 - crop.y0;
+				info.stamp_layer = st->layer;
+				fz_strlcpy(info.stamp_name, st->name, sizeof info.stamp_name);
+				info.stamp_x = x;
+				info.stamp_y = y;
+				info.stamp_w = st->w;
+				info.stamp_h = st->h;
+				pic.callback(&info);
+			}
+		}
+	}
+	return name && !found ? MLP_INVALID_ARG_VALUE : MLP_NO_ERROR;
+}
+
+int MlpSetPictureCallback(int opt, void (*callback)(void *info))
+{
+	NEED_INIT();
+	if (opt != 501)
+		return MLP_INVALID_CMD;
+	pic.callback = callback;
+	pic.verbose = 1;
+	return MLP_NO_ERROR;
+}
+
+/* Makes set the one in *dst when it was loaded (ret 0). */
+static int keep_set(struct stamp_set *dst, struct stamp_set *set, int ret)
+{
+	if (!ret) {
+		free_stamps(dst);
+		*dst = *set;
+	}
+	return ret;
+}
+
+int MlpSetStampFileW(const uint16_t *path)
+{
+	struct stamp_set set;
+	NEED_DOC();
+	return keep_set(&stamps, &set, load_stamps_file(path, &set));
+}
+
+int MlpSetStampDataW(const uint16_t *xml, unsigned len)
+{
+	struct stamp_set set;
+	NEED_DOC();
+	return keep_set(&stamps, &set, load_stamps_data(xml, len, &set));
+}
+
+int MlpResetStamp(void)
+{
+	NEED_DOC();
+	free_stamps(&stamps);
+	return MLP_NO_ERROR;
+}
+
+int MlpPaintStamp(void)
+{
+	NEED_DOC();
+	return stamps.n ? paint_stamps(&stamps, NULL, NULL) : MLP_NO_DATA;
+}
+
+static int paint_named(const uint16_t *name, const float *pos)
+{
+	char *s = utf8(name, -1);
+	int ret;
+	NEED_DOC();
+	ret = !stamps.n ? MLP_NO_DATA : paint_stamps(&stamps, s ? s : "", pos);
+	free(s);
+	return ret;
+}
+
+int MlpPaintStampNameW(const uint16_t *name)
+{
+	return paint_named(name, NULL);
+}
+
+int MlpPaintStampNamePosW(const uint16_t *name, float x, float y)
+{
+	float pos[2] = { x, y };
+	return paint_named(name, pos);
+}
+
+static int paint_set_once(struct stamp_set *set, int ret)
+{
+	if (!ret)
+		ret = paint_stamps(set, NULL, NULL);
+	free_stamps(set);
+	return ret;
+}
+
+int MlpPaintStampFileW(const uint16_t *path)
+{
+	struct stamp_set set = { 0 };
+	NEED_DOC();
+	return paint_set_once(&set, load_stamps_file(path, &set));
+}
+
+int MlpPaintStampDataW(const uint16_t *xml, unsigned len)
+{
+	struct stamp_set set = { 0 };
+	NEED_DOC();
+	return paint_set_once(&set, load_stamps_data(xml, len, &set));
+}
+
+int MlpSetStampSingleFileW(const uint16_t *path)
+{
+	struct stamp_set set;
+	NEED_DOC();
+	return keep_set(&single_stamps, &set, load_stamps_file(path, &set));
+}
+
+int MlpSetStampSingleDataW(const uint16_t *xml, unsigned len)
+{
+	struct stamp_set set;
+	NEED_DOC();
+	return keep_set(&single_stamps, &set, load_stamps_data(xml, len, &set));
+}
+
+/* The stamps of the file at path, then the one-shot set, which is forgotten. */
+int MlpPaintStampSingleFileW(const uint16_t *path)
+{
+	int ret = MlpPaintStampFileW(path);
+	if (ret)
+		return ret;
+	return paint_set_once(&single_stamps, MLP_NO_ERROR);
+}
+
+int MlpSavePDFW(const uint16_t *path)
+{
+	char *p = utf8(path, -1);
+	pdf_write_options opts = pdf_default_write_options;
+	int ret = MLP_NO_ERROR;
+	NEED_DOC();
+	fz_try(ctx)
+		pdf_save_document(ctx, doc, p ? p : "", &opts);
+	fz_catch(ctx)
+		ret = MLP_FILE_COULDNT_CREATE;
+	free(p);
+	return ret;
+}

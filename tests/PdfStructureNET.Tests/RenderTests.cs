@@ -8,7 +8,7 @@ namespace PdfStructureNET.Tests
 {
     public class RenderTests
     {
-        static Png Render(Stamper s, int page, string name = "p.png")
+        internal static Png Render(Stamper s, int page, string name = "p.png")
         {
             string path = Data.Temp(name);
             File.Delete(path);

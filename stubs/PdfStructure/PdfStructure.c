@@ -119,7 +119,9 @@ void MlpShowLicenseInfo(void)
 }
 
 void MlpCloseDoc(void);
+void ExnClosePage(void);
 static void free_all_stamps(void);
+static void reset_extractor(void);
 
 void MlpUninitialize(void)
 {
@@ -127,6 +129,7 @@ void MlpUninitialize(void)
 		return;
 	MlpCloseDoc();
 	free_all_stamps();
+	reset_extractor();
 	for (int i = 0; i < 3; i++)
 		if (profiles[i])
 			cmsCloseProfile(profiles[i]);
@@ -321,6 +324,7 @@ void MlpCloseDoc(void)
 {
 	if (!initialized || !doc)
 		return;
+	ExnClosePage();
 	pdf_drop_document(ctx, doc);
 	doc = NULL;
 }
@@ -1178,3 +1182,568 @@ int MlpSavePDFW(const uint16_t *path)
 	free(p);
 	return ret;
 }
+
+/* ---------------------------------------------------------------- extractor */
+
+/* The records of PdfExtractor (TExnColor, TExnLine, PExnText ...), field for field. */
+struct exn_color { int colorspace; float r, g, b, c, m, y, k, gray; };
+struct exn_line { float width, miterLimit; int cap, join, dash_len; float dash_list[32]; float dash_phase; };
+struct exn_rect { int x0, y0, x1, y1; };
+struct exn_matrix { float a, b, c, d, e, f; };
+struct exn_char { int unicode, gid; float x, y; };
+struct exn_font { char baseName[72]; char familyName[64]; float size; };
+struct exn_text {
+	struct exn_matrix trm; struct exn_rect bbox; struct exn_color fill_color, stroke_color;
+	unsigned char draw_mode; struct exn_font *font; int length; struct exn_char *chars;
+};
+struct exn_path_cmd { int op; float param[6]; };
+struct exn_path {
+	struct exn_matrix trm; struct exn_rect bbox; struct exn_color fill_color, stroke_color;
+	unsigned char draw_mode, even_odd; unsigned cmd_len; struct exn_path_cmd *cmd;
+};
+struct exn_pict { int x, y, width, height; unsigned char n, alpha; unsigned char *samples; };
+
+enum { OBJ_PATH = 1, OBJ_TEXT, OBJ_IMAGE, OBJ_SHADE, OBJ_BEGIN_CLIP, OBJ_END_CLIP, OBJ_TILE };
+enum { DRAW_STROKE = 1, DRAW_FILL = 2, DRAW_EVENODD = 4, DRAW_PATH = 8, DRAW_TEXT = 16, DRAW_IMAGE = 32, DRAW_CLIP = 64 };
+enum { EXTRACT_PATH = 1, EXTRACT_TEXT = 2, EXTRACT_IMAGE = 4, EXTRACT_MASK = 8, EXTRACT_TILE = 32, EXTRACT_SHADE = 64 };
+
+/* One object of the page, with the colours and stroke state in force when it was drawn. */
+struct object {
+	int kind, mode, bit;
+	struct exn_color fill, stroke;
+	struct exn_line line;
+	fz_matrix ctm, trm;			/* own space to page space; trm for text: the first glyph's */
+	fz_rect bbox;				/* page space */
+	fz_text *text;				/* one span */
+	fz_path *path;
+	fz_stroke_state *stroke_state;
+	struct exn_font font;
+	int nchars, ncmds;
+	struct exn_char *chars;
+	struct exn_path_cmd *cmds;
+};
+
+static struct {
+	int notice, ignore, path_ignore, clip_ignore, text_to_image, path_to_image;
+} exn = { 0xffff, 0, 0, 0, 0, 0 };
+static struct object *objects;
+static int object_count, current = -1, open_page_number;
+static struct exn_color in_force_fill, in_force_stroke;
+static struct exn_line in_force_line;
+static const void *last_filled;		/* the fz_path or fz_text drawn by the last fill, for fill-and-stroke */
+static struct exn_text text_record;
+static struct exn_path path_record;
+static struct exn_pict pict_record;
+static fz_pixmap *pict_pixmap;
+static const struct exn_color no_color = { 0 };
+
+static struct exn_color color_of(fz_colorspace *cs, const float *v)
+{
+	struct exn_color c = { 0 };
+	float rgb[3];
+	if (!cs)
+		return c;
+	switch (fz_colorspace_type(ctx, cs)) {
+	case FZ_COLORSPACE_GRAY: c.colorspace = 3; c.gray = v[0]; break;
+	case FZ_COLORSPACE_CMYK: c.colorspace = 2; c.c = v[0]; c.m = v[1]; c.y = v[2]; c.k = v[3]; break;
+	case FZ_COLORSPACE_RGB: c.colorspace = 1; c.r = v[0]; c.g = v[1]; c.b = v[2]; break;
+	default:
+		fz_convert_color(ctx, cs, v, fz_device_rgb(ctx), rgb, NULL, fz_default_color_params);
+		c.colorspace = 1; c.r = rgb[0]; c.g = rgb[1]; c.b = rgb[2];
+	}
+	return c;
+}
+
+static struct exn_line line_of(const fz_stroke_state *st)
+{
+	struct exn_line l = { st->linewidth, st->miterlimit, st->start_cap, st->linejoin, st->dash_len };
+	memcpy(l.dash_list, st->dash_list, sizeof l.dash_list);
+	l.dash_phase = st->dash_phase;
+	return l;
+}
+
+static void reset_in_force(void)
+{
+	static const struct exn_line solid = { 1, 10 };
+	in_force_fill = in_force_stroke = (struct exn_color){ 3 };
+	in_force_line = solid;
+	last_filled = NULL;
+}
+
+static struct object *new_object(int kind, int mode, int bit)
+{
+	struct object *o;
+	objects = realloc(objects, (object_count + 1) * sizeof *objects);
+	o = memset(&objects[object_count++], 0, sizeof *o);
+	o->kind = kind;
+	o->mode = mode;
+	o->bit = bit;
+	o->fill = in_force_fill;
+	o->stroke = in_force_stroke;
+	o->line = in_force_line;
+	o->ctm = fz_identity;
+	last_filled = NULL;
+	return o;
+}
+
+static void free_objects(void)
+{
+	int i;
+	for (i = 0; i < object_count; i++) {
+		fz_drop_text(ctx, objects[i].text);
+		fz_drop_path(ctx, objects[i].path);
+		fz_drop_stroke_state(ctx, objects[i].stroke_state);
+		free(objects[i].chars);
+		free(objects[i].cmds);
+	}
+	free(objects);
+	objects = NULL;
+	object_count = 0;
+	current = -1;
+	fz_drop_pixmap(ctx, pict_pixmap);
+	pict_pixmap = NULL;
+}
+
+/* Path walker: the commands as written, in the path's own space. */
+static void add_cmd(struct object *o, int op, int n, const float *p)
+{
+	struct exn_path_cmd *c;
+	o->cmds = realloc(o->cmds, (o->ncmds + 1) * sizeof *o->cmds);
+	c = memset(&o->cmds[o->ncmds++], 0, sizeof *c);
+	c->op = op;
+	memcpy(c->param, p, n * sizeof *p);
+}
+static void walk_moveto(fz_context *c, void *o, float x, float y) { float p[] = { x, y }; add_cmd(o, 1, 2, p); }
+static void walk_lineto(fz_context *c, void *o, float x, float y) { float p[] = { x, y }; add_cmd(o, 2, 2, p); }
+static void walk_curveto(fz_context *c, void *o, float x1, float y1, float x2, float y2, float x3, float y3)
+{
+	float p[] = { x1, y1, x2, y2, x3, y3 };
+	add_cmd(o, 3, 6, p);
+}
+static void walk_curvetov(fz_context *c, void *o, float x2, float y2, float x3, float y3) { float p[] = { x2, y2, x3, y3 }; add_cmd(o, 4, 4, p); }
+static void walk_curvetoy(fz_context *c, void *o, float x1, float y1, float x3, float y3) { float p[] = { x1, y1, x3, y3 }; add_cmd(o, 5, 4, p); }
+static void walk_close(fz_context *c, void *o) { add_cmd(o, 6, 0, NULL); }
+static void walk_rectto(fz_context *c, void *o, float x1, float y1, float x2, float y2)
+{
+	float p[] = { x1, y1, x2 - x1, y2 - y1 };
+	add_cmd(o, 7, 4, p);
+}
+static const fz_path_walker walker = { walk_moveto, walk_lineto, walk_curveto, walk_close, NULL, walk_curvetov, walk_curvetoy, walk_rectto };
+
+static struct object *add_path(int kind, int mode, const fz_path *path, const fz_stroke_state *st, fz_matrix ctm)
+{
+	struct object *o = new_object(kind, mode, EXTRACT_PATH);
+	o->path = fz_clone_path(ctx, (fz_path *)path);
+	o->ctm = o->trm = ctm;
+	o->bbox = fz_bound_path(ctx, path, st, ctm);
+	if (st) {
+		o->stroke_state = fz_keep_stroke_state(ctx, st);
+		o->line = line_of(st);
+	}
+	fz_walk_path(ctx, path, &walker, o);
+	return o;
+}
+
+static void dev_fill_path(fz_context *c, fz_device *d, const fz_path *path, int even_odd, fz_matrix ctm,
+	fz_colorspace *cs, const float *color, float alpha, fz_color_params cp)
+{
+	in_force_fill = color_of(cs, color);
+	add_path(OBJ_PATH, DRAW_PATH | DRAW_FILL | (even_odd ? DRAW_EVENODD : 0), path, NULL, ctm);
+	last_filled = path;
+}
+
+static void dev_stroke_path(fz_context *c, fz_device *d, const fz_path *path, const fz_stroke_state *st, fz_matrix ctm,
+	fz_colorspace *cs, const float *color, float alpha, fz_color_params cp)
+{
+	struct object *o = &objects[object_count - 1];
+	in_force_stroke = color_of(cs, color);
+	in_force_line = line_of(st);
+	if (last_filled == path && !memcmp(&o->ctm, &ctm, sizeof ctm)) {
+		/* One operator (B, b) that fills and strokes: one object. */
+		o->mode |= DRAW_STROKE;
+		o->stroke = in_force_stroke;
+		o->line = in_force_line;
+		o->stroke_state = fz_keep_stroke_state(ctx, st);
+		o->bbox = fz_bound_path(ctx, path, st, ctm);
+		last_filled = NULL;
+	} else
+		add_path(OBJ_PATH, DRAW_PATH | DRAW_STROKE, path, st, ctm);
+}
+
+static void dev_clip_path(fz_context *c, fz_device *d, const fz_path *path, int even_odd, fz_matrix ctm, fz_rect scissor)
+{
+	add_path(OBJ_BEGIN_CLIP, DRAW_PATH | DRAW_CLIP | (even_odd ? DRAW_EVENODD : 0), path, NULL, ctm);
+}
+
+static void dev_clip_stroke_path(fz_context *c, fz_device *d, const fz_path *path, const fz_stroke_state *st, fz_matrix ctm, fz_rect scissor)
+{
+	add_path(OBJ_BEGIN_CLIP, DRAW_PATH | DRAW_STROKE | DRAW_CLIP, path, st, ctm);
+}
+
+/* Family name: the base name without a subset prefix (ABCDEF+) and a style suffix (-Bold, ,Italic). */
+static void set_font(struct exn_font *f, fz_font *font, float size)
+{
+	const char *name = fz_font_name(ctx, font), *plus = strchr(name, '+');
+	fz_strlcpy(f->baseName, name, sizeof f->baseName);
+	fz_strlcpy(f->familyName, plus && plus - name == 6 ? plus + 1 : name, sizeof f->familyName);
+	f->familyName[strcspn(f->familyName, "-,")] = 0;
+	f->size = size;
+}
+
+/* One object a span; with st, text that is stroked too. */
+static void add_text(int kind, int mode, const fz_text *text, const fz_stroke_state *st, fz_matrix ctm)
+{
+	fz_text_span *span;
+	int i;
+	for (span = text->head; span; span = span->next) {
+		struct object *o = new_object(kind, mode, EXTRACT_TEXT);
+		float asc = fz_font_ascender(ctx, span->font), desc = fz_font_descender(ctx, span->font);
+		o->text = fz_new_text(ctx);
+		o->ctm = ctm;
+		o->bbox = fz_empty_rect;
+		o->chars = calloc(span->len ? span->len : 1, sizeof *o->chars);
+		o->nchars = span->len;
+		set_font(&o->font, span->font, fz_matrix_expansion(fz_concat(span->trm, ctm)));
+		for (i = 0; i < span->len; i++) {
+			fz_text_item *it = &span->items[i];
+			fz_matrix trm = span->trm;
+			fz_point p = fz_transform_point_xy(it->x, it->y, ctm);
+			float adv = it->gid >= 0 ? fz_advance_glyph(ctx, span->font, it->gid, span->wmode) : 0;
+			trm.e = it->x;
+			trm.f = it->y;
+			if (i == 0)
+				o->trm = fz_concat(trm, ctm);
+			if (it->gid >= 0)
+				fz_show_glyph(ctx, o->text, span->font, trm, it->gid, it->ucs, span->wmode, 0, FZ_BIDI_LTR, FZ_LANG_UNSET);
+			o->bbox = fz_union_rect(o->bbox, fz_transform_rect(fz_make_rect(0, desc, adv, asc), fz_concat(trm, ctm)));
+			o->chars[i] = (struct exn_char){ it->ucs, it->gid, p.x, p.y };
+			glyph_not_found += it->gid == 0;
+		}
+		if (st) {
+			o->stroke_state = fz_keep_stroke_state(ctx, st);
+			o->line = line_of(st);
+		}
+	}
+}
+
+static void dev_fill_text(fz_context *c, fz_device *d, const fz_text *text, fz_matrix ctm,
+	fz_colorspace *cs, const float *color, float alpha, fz_color_params cp)
+{
+	in_force_fill = color_of(cs, color);
+	add_text(OBJ_TEXT, DRAW_TEXT | DRAW_FILL, text, NULL, ctm);
+	last_filled = text;
+}
+
+static void dev_stroke_text(fz_context *c, fz_device *d, const fz_text *text, const fz_stroke_state *st, fz_matrix ctm,
+	fz_colorspace *cs, const float *color, float alpha, fz_color_params cp)
+{
+	fz_text_span *span;
+	int n = 0, i;
+	in_force_stroke = color_of(cs, color);
+	in_force_line = line_of(st);
+	for (span = text->head; span; span = span->next)
+		n++;
+	if (last_filled != text) {
+		add_text(OBJ_TEXT, DRAW_TEXT | DRAW_STROKE, text, st, ctm);
+		return;
+	}
+	/* Text rendering mode 2, filled and stroked: the spans' objects take the stroke. */
+	for (i = object_count - n; i < object_count; i++) {
+		objects[i].mode |= DRAW_STROKE;
+		objects[i].stroke = in_force_stroke;
+		objects[i].line = in_force_line;
+		objects[i].stroke_state = fz_keep_stroke_state(ctx, st);
+	}
+	last_filled = NULL;
+}
+
+/* A clip made from text: one begin-clip object, with the text of the first span. */
+static void clip_text(int mode, const fz_text *text, const fz_stroke_state *st, fz_matrix ctm)
+{
+	int first = object_count;
+	add_text(OBJ_BEGIN_CLIP, mode, text, st, ctm);
+	while (object_count > first + 1) {
+		struct object *o = &objects[--object_count];
+		fz_drop_text(ctx, o->text);
+		fz_drop_stroke_state(ctx, o->stroke_state);
+		free(o->chars);
+	}
+	if (object_count == first)
+		new_object(OBJ_BEGIN_CLIP, mode, EXTRACT_TEXT);
+}
+
+static void dev_clip_text(fz_context *c, fz_device *d, const fz_text *text, fz_matrix ctm, fz_rect scissor)
+{
+	clip_text(DRAW_TEXT | DRAW_CLIP, text, NULL, ctm);
+}
+
+static void dev_clip_stroke_text(fz_context *c, fz_device *d, const fz_text *text, const fz_stroke_state *st, fz_matrix ctm, fz_rect scissor)
+{
+	clip_text(DRAW_TEXT | DRAW_STROKE | DRAW_CLIP, text, st, ctm);
+}
+
+static void dev_ignore_text(fz_context *c, fz_device *d, const fz_text *text, fz_matrix ctm)
+{
+	add_text(OBJ_TEXT, 0, text, NULL, ctm);
+}
+
+static void dev_fill_shade(fz_context *c, fz_device *d, fz_shade *shade, fz_matrix ctm, float alpha, fz_color_params cp)
+{
+	new_object(OBJ_SHADE, 0, EXTRACT_SHADE)->bbox = fz_bound_shade(ctx, shade, ctm);
+}
+
+static void dev_fill_image(fz_context *c, fz_device *d, fz_image *img, fz_matrix ctm, float alpha, fz_color_params cp)
+{
+	struct object *o = new_object(OBJ_IMAGE, DRAW_IMAGE, EXTRACT_IMAGE);
+	o->ctm = o->trm = ctm;
+	o->bbox = fz_transform_rect(fz_unit_rect, ctm);
+}
+
+static void dev_fill_image_mask(fz_context *c, fz_device *d, fz_image *img, fz_matrix ctm,
+	fz_colorspace *cs, const float *color, float alpha, fz_color_params cp)
+{
+	struct object *o;
+	in_force_fill = color_of(cs, color);
+	o = new_object(OBJ_IMAGE, DRAW_IMAGE | DRAW_FILL, EXTRACT_MASK);
+	o->ctm = o->trm = ctm;
+	o->bbox = fz_transform_rect(fz_unit_rect, ctm);
+}
+
+static void dev_clip_image_mask(fz_context *c, fz_device *d, fz_image *img, fz_matrix ctm, fz_rect scissor)
+{
+	struct object *o = new_object(OBJ_BEGIN_CLIP, DRAW_IMAGE | DRAW_CLIP, EXTRACT_MASK);
+	o->ctm = o->trm = ctm;
+	o->bbox = fz_transform_rect(fz_unit_rect, ctm);
+}
+
+static void dev_pop_clip(fz_context *c, fz_device *d)
+{
+	new_object(OBJ_END_CLIP, DRAW_CLIP, 0);
+}
+
+static int dev_begin_tile(fz_context *c, fz_device *d, fz_rect area, fz_rect view, float xstep, float ystep, fz_matrix ctm, int id)
+{
+	struct object *o = new_object(OBJ_TILE, 0, EXTRACT_TILE);
+	o->ctm = o->trm = ctm;
+	o->bbox = fz_transform_rect(area, ctm);
+	return 0;
+}
+
+int ExnOpenPage(int n)
+{
+	pdf_page *page = NULL;
+	fz_device *dev = NULL;
+	int ret = MLP_NO_ERROR;
+	NEED_PAGE(n);
+	free_objects();
+	reset_in_force();
+	open_page_number = 0;
+	fz_var(page);
+	fz_var(dev);
+	fz_try(ctx) {
+		page = pdf_load_page(ctx, doc, n - 1);
+		dev = fz_new_device_of_size(ctx, sizeof *dev);
+		dev->fill_path = dev_fill_path;
+		dev->stroke_path = dev_stroke_path;
+		dev->clip_path = dev_clip_path;
+		dev->clip_stroke_path = dev_clip_stroke_path;
+		dev->fill_text = dev_fill_text;
+		dev->stroke_text = dev_stroke_text;
+		dev->clip_text = dev_clip_text;
+		dev->clip_stroke_text = dev_clip_stroke_text;
+		dev->ignore_text = dev_ignore_text;
+		dev->fill_shade = dev_fill_shade;
+		dev->fill_image = dev_fill_image;
+		dev->fill_image_mask = dev_fill_image_mask;
+		dev->clip_image_mask = dev_clip_image_mask;
+		dev->pop_clip = dev_pop_clip;
+		dev->begin_tile = dev_begin_tile;
+		pdf_run_page(ctx, page, dev, run_matrix(page, fz_identity), NULL);
+		fz_close_device(ctx, dev);
+		open_page_number = n;
+	}
+	fz_always(ctx) {
+		fz_drop_device(ctx, dev);
+		fz_drop_page(ctx, (fz_page *)page);
+	}
+	fz_catch(ctx) {
+		free_objects();
+		ret = MLP_PDF_PARSE_ERROR;
+	}
+	return ret;
+}
+
+void ExnClosePage(void)
+{
+	if (!initialized)
+		return;
+	free_objects();
+	open_page_number = 0;
+}
+
+int ExnSetTextToImage(int flag) { NEED_INIT(); exn.text_to_image = flag != 0; return MLP_NO_ERROR; }
+int ExnSetPathToImage(int flag) { NEED_INIT(); exn.path_to_image = flag != 0; return MLP_NO_ERROR; }
+int ExnSetPathIgnore(int flag) { NEED_INIT(); exn.path_ignore = flag != 0; return MLP_NO_ERROR; }
+int ExnSetClipIgnore(int flag) { NEED_INIT(); exn.clip_ignore = flag != 0; return MLP_NO_ERROR; }
+int ExnSetExtractIgnore(int bits) { NEED_INIT(); exn.ignore = bits; return MLP_NO_ERROR; }
+int ExnSetExtractNotice(int bits) { NEED_INIT(); exn.notice = bits; return MLP_NO_ERROR; }
+
+static void reset_extractor(void)
+{
+	exn.notice = 0xffff;
+	exn.ignore = exn.path_ignore = exn.clip_ignore = exn.text_to_image = exn.path_to_image = 0;
+}
+
+static int passes(struct object *o)
+{
+	if (o->kind == OBJ_BEGIN_CLIP || o->kind == OBJ_END_CLIP)
+		return !exn.clip_ignore;
+	if (o->kind == OBJ_PATH && exn.path_ignore)
+		return 0;
+	return (exn.notice & o->bit) && !(exn.ignore & o->bit);
+}
+
+int ExnGetObject(void)
+{
+	NEED_INIT();
+	if (!open_page_number)
+		return MLP_FILE_NOT_OPENED;
+	fz_drop_pixmap(ctx, pict_pixmap);
+	pict_pixmap = NULL;
+	while (++current < object_count)
+		if (passes(&objects[current]))
+			return objects[current].kind;
+	current = object_count;
+	return 0;
+}
+
+static struct object *current_object(void)
+{
+	return open_page_number && current >= 0 && current < object_count ? &objects[current] : NULL;
+}
+
+int ExnGetContentsDrawMode(void)
+{
+	struct object *o = current_object();
+	return o ? o->mode : 0;
+}
+
+static struct exn_color default_fill = { 3 };
+static struct exn_line default_line = { 1, 10 };
+
+void *ExnGetGStateFillColorCsp(void) { return current_object() ? &current_object()->fill : &default_fill; }
+void *ExnGetGStateStrokeColorCsp(void) { return current_object() ? &current_object()->stroke : &default_fill; }
+void *ExnGetGStateLineAttributeCsp(void) { return current_object() ? &current_object()->line : &default_line; }
+
+static struct exn_rect int_rect(fz_rect r)
+{
+	fz_irect i = fz_irect_from_rect(r);
+	return (struct exn_rect){ i.x0, i.y0, i.x1, i.y1 };
+}
+
+static struct exn_matrix exn_matrix(fz_matrix m)
+{
+	return (struct exn_matrix){ m.a, m.b, m.c, m.d, m.e, m.f };
+}
+
+static struct object *current_text(void)
+{
+	struct object *o = current_object();
+	return o && o->text ? o : NULL;
+}
+
+static struct object *current_path(void)
+{
+	struct object *o = current_object();
+	return o && o->path ? o : NULL;
+}
+
+void *ExnGetTextObject(void)
+{
+	struct object *o = current_text();
+	if (!o)
+		return NULL;
+	text_record = (struct exn_text){ exn_matrix(o->trm), int_rect(o->bbox), o->fill, o->stroke, o->mode, &o->font, o->nchars, o->chars };
+	return &text_record;
+}
+
+struct exn_rect ExnGetTextRectangle(void)
+{
+	struct object *o = current_text();
+	return o ? int_rect(o->bbox) : (struct exn_rect){ 0 };
+}
+
+const void *ExnGetTextFillColorC(void) { return current_text() ? &current_text()->fill : &no_color; }
+const void *ExnGetTextStrokeColorC(void) { return current_text() ? &current_text()->stroke : &no_color; }
+
+void *ExnGetPathObject(void)
+{
+	struct object *o = current_path();
+	if (!o)
+		return NULL;
+	path_record = (struct exn_path){ exn_matrix(o->trm), int_rect(o->bbox), o->fill, o->stroke, o->mode,
+		(o->mode & DRAW_EVENODD) != 0, o->ncmds, o->cmds };
+	return &path_record;
+}
+
+const void *ExnGetPathFillColorC(void) { return current_path() ? &current_path()->fill : &no_color; }
+const void *ExnGetPathStrokeColorC(void) { return current_path() ? &current_path()->stroke : &no_color; }
+
+static void rgb_of(const struct exn_color *c, float *rgb)
+{
+	float v[4] = { c->c, c->m, c->y, c->k };
+	rgb[0] = c->r; rgb[1] = c->g; rgb[2] = c->b;
+	if (c->colorspace == 3)
+		rgb[0] = rgb[1] = rgb[2] = c->gray;
+	else if (c->colorspace == 2)
+		fz_convert_color(ctx, fz_device_cmyk(ctx), v, fz_device_rgb(ctx), rgb, NULL, fz_default_color_params);
+}
+
+/* The object drawn alone, RGBA at the picture resolution, placed in the page image. */
+static void *object_pict(struct object *o)
+{
+	fz_device *dev = NULL;
+	fz_matrix m;
+	fz_irect area;
+	float fill[3], stroke[3];
+	int w, h;
+	if (!o)
+		return NULL;
+	if (pict_pixmap)
+		return &pict_record;
+	if (picture_size(open_page_number, &w, &h, &m))
+		return NULL;
+	area = fz_round_rect(fz_transform_rect(o->bbox, m));
+	if (fz_is_empty_irect(area))
+		return NULL;
+	rgb_of(&o->fill, fill);
+	rgb_of(&o->stroke, stroke);
+	fz_var(dev);
+	fz_try(ctx) {
+		pict_pixmap = fz_new_pixmap_with_bbox(ctx, fz_device_rgb(ctx), area, NULL, 1);
+		fz_clear_pixmap(ctx, pict_pixmap);
+		dev = fz_new_draw_device(ctx, fz_identity, pict_pixmap);
+		m = fz_concat(o->ctm, m);
+		if (o->text && o->mode & DRAW_FILL)
+			fz_fill_text(ctx, dev, o->text, m, fz_device_rgb(ctx), fill, 1, fz_default_color_params);
+		if (o->text && o->mode & DRAW_STROKE)
+			fz_stroke_text(ctx, dev, o->text, o->stroke_state, m, fz_device_rgb(ctx), stroke, 1, fz_default_color_params);
+		if (o->path && o->mode & DRAW_FILL)
+			fz_fill_path(ctx, dev, o->path, o->mode & DRAW_EVENODD, m, fz_device_rgb(ctx), fill, 1, fz_default_color_params);
+		if (o->path && o->mode & DRAW_STROKE)
+			fz_stroke_path(ctx, dev, o->path, o->stroke_state, m, fz_device_rgb(ctx), stroke, 1, fz_default_color_params);
+		fz_close_device(ctx, dev);
+	}
+	fz_always(ctx)
+		fz_drop_device(ctx, dev);
+	fz_catch(ctx) {
+		fz_drop_pixmap(ctx, pict_pixmap);
+		pict_pixmap = NULL;
+		return NULL;
+	}
+	pict_record = (struct exn_pict){ area.x0, area.y0, pict_pixmap->w, pict_pixmap->h, 4, 1, pict_pixmap->samples };
+	return &pict_record;
+}
+
+void *ExnGetTextPict(void) { return exn.text_to_image ? object_pict(current_text()) : NULL; }
+void *ExnGetPathPict(void) { return exn.path_to_image ? object_pict(current_path()) : NULL; }

@@ -4,12 +4,11 @@ using System.IO.Compression;
 
 namespace PdfStructureNET.Tests
 {
-    /// <summary>Reads an 8-bit PNG written by the engine: its size, channels, chunks and pixels.</summary>
+    /// <summary>Reads an 8-bit PNG written by the engine: its size, channels and pixels.</summary>
     class Png
     {
         public int Width, Height, Channels;
         public byte[] Pixels;
-        public string Chunks = "";
 
         public Png(string path)
         {
@@ -19,7 +18,6 @@ namespace PdfStructureNET.Tests
             {
                 int len = (f[i] << 24) | (f[i + 1] << 16) | (f[i + 2] << 8) | f[i + 3];
                 string type = System.Text.Encoding.ASCII.GetString(f, i + 4, 4);
-                Chunks += type + " ";
                 if (type == "IHDR")
                 {
                     Width = (f[i + 8] << 24) | (f[i + 9] << 16) | (f[i + 10] << 8) | f[i + 11];
@@ -34,17 +32,15 @@ namespace PdfStructureNET.Tests
             idat.Position = 0;
             new ZLibStream(idat, CompressionMode.Decompress).CopyTo(raw);
             byte[] r = raw.ToArray();
-            int stride = Width * Channels, n = Channels;
+            // The engine writes every row unfiltered (filter byte 0).
+            int stride = Width * Channels;
             Pixels = new byte[stride * Height];
             for (int y = 0; y < Height; y++)
-                for (int x = 0; x < stride; x++)
-                {
-                    int a = x >= n ? Pixels[y * stride + x - n] : 0, b = y > 0 ? Pixels[(y - 1) * stride + x] : 0;
-                    int c = x >= n && y > 0 ? Pixels[(y - 1) * stride + x - n] : 0, p = a + b - c;
-                    int pred = new[] { 0, a, b, (a + b) / 2,
-                        Math.Abs(p - a) <= Math.Abs(p - b) && Math.Abs(p - a) <= Math.Abs(p - c) ? a : Math.Abs(p - b) <= Math.Abs(p - c) ? b : c }[r[y * (stride + 1)]];
-                    Pixels[y * stride + x] = (byte)(r[y * (stride + 1) + 1 + x] + pred);
-                }
+            {
+                if (r[y * (stride + 1)] != 0)
+                    throw new InvalidDataException("filtered PNG row");
+                Array.Copy(r, y * (stride + 1) + 1, Pixels, y * stride, stride);
+            }
         }
 
         public byte[] At(int x, int y) => Pixels.AsSpan((y * Width + x) * Channels, Channels).ToArray();

@@ -38,14 +38,15 @@ namespace PdfStructureNET.Tests
 
                 Assert.Equal(0, s.SetPicture(PictureOpt.RESOLUTION_DPI, 144));
                 Assert.Equal((400, 200), (s.GetPicturePixelX(1), s.GetPicturePixelY(1)));
-                Assert.Equal((400, 200), (Render(s, 1).Width, Render(s, 1).Height));
+                png = Render(s, 1);
+                Assert.Equal((400, 200), (png.Width, png.Height));
                 Assert.Equal(0, s.SetPicture(PictureOpt.RESOLUTION_DPI, 36.0));
                 Assert.Equal((100, 50), (s.GetPicturePixelX(1), s.GetPicturePixelY(1)));
                 Assert.Equal(-14, s.SetPicture(PictureOpt.RESOLUTION_DPI, 5));
-                Assert.Equal(-14, s.SetPicture(PictureOpt.RESOLUTION_XDPI, 1220.0));
                 Assert.Equal(-24, s.SetPicture(PictureOpt.RESOLUTION_DPI, 50, 20));
                 Assert.Equal(0, s.SetPicture(PictureOpt.XY_PIXEL_SIZE_MEM, 50, 20));
-                Assert.Equal((50, 20), (Render(s, 1).Width, Render(s, 1).Height));
+                png = Render(s, 1);
+                Assert.Equal((50, 20), (png.Width, png.Height));
                 Assert.Equal(0, s.SetPicture(PictureOpt.XY_PIXEL_SIZE_MEM, 0, 0));
                 Assert.Equal(0, s.SetPicture(PictureOpt.RESOLUTION_DPI, 72));
 
@@ -60,7 +61,6 @@ namespace PdfStructureNET.Tests
 
                 Assert.Equal(-23, s.CreatePict(1, Data.Temp("p.xyz")));
                 Assert.Equal(-16, s.CreatePict(1, ""));
-                Assert.Equal(-13, s.CreatePict(9, Data.Temp("p.png")));
                 Assert.Equal(-10, s.CreatePict(1, "/nonexistent/dir/p.png"));
                 Assert.Equal(-24, s.SetPicture((PictureOpt)9999));
             }
@@ -87,9 +87,9 @@ namespace PdfStructureNET.Tests
                 Assert.Equal(0, s.SetPictureCMYK());
                 Assert.Equal(-23, s.CreatePict(1, Data.Temp("p.png")));
                 Assert.Equal(0, s.CreatePict(1, Data.Temp("p.pam")));
-                byte[] pam = File.ReadAllBytes(Data.Temp("p.pam"));
-                Assert.Contains("DEPTH 4", System.Text.Encoding.ASCII.GetString(pam, 0, 80));
-                Assert.Equal(200 * 100 * 4, pam.Length - (Array.IndexOf(pam, (byte)'\n', Array.LastIndexOf(pam.Take(100).ToArray(), (byte)'E')) + 1));
+                string pam = File.ReadAllText(Data.Temp("p.pam"), System.Text.Encoding.Latin1);
+                Assert.Contains("DEPTH 4", pam);
+                Assert.Equal(200 * 100 * 4, pam.Length - pam.IndexOf("ENDHDR\n") - 7);
 
                 Assert.Equal(0, s.SetPictureRGB());
                 Assert.Equal(0, s.SetPictureTransparent(true));

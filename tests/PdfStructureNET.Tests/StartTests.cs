@@ -56,16 +56,11 @@ namespace PdfStructureNET.Tests
                 Assert.Equal(-9, s.PageCount());
                 Assert.Equal(0, s.OpenDoc(Data.Path("objects.pdf"), ""));
                 Assert.Equal(1, s.PageCount());
+                s.CloseDoc();
+                string broken = Data.Temp("broken.pdf");
+                File.WriteAllText(broken, "%PDF-1.4\n1 0 obj\n<< /Type");
+                Assert.Equal(-11, s.OpenDoc(broken, ""));
             }
-        }
-
-        [Fact]
-        public void RefusesTruncatedPdf()
-        {
-            string path = Data.Temp("broken.pdf");
-            File.WriteAllText(path, "%PDF-1.4\n1 0 obj\n<< /Type");
-            using (var s = new Stamper())
-                Assert.Equal(-11, s.OpenDoc(path, ""));
         }
     }
 }

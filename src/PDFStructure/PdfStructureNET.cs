@@ -47,8 +47,6 @@ namespace TalvoDor.PDFStructure
 	/// </summary>
 	public class Structure
 	{
-		const string DLL = "PdfStructure.dll";
-
 		protected bool _disposed;
 
 		protected delegate void verboseCallback(IntPtr info);
@@ -109,61 +107,116 @@ namespace TalvoDor.PDFStructure
 			_disposed = true;
 		}
 
-		[DllImport(DLL)] protected static extern int MlpInitializeA(string license);
-		[DllImport(DLL)] protected static extern void MlpUninitialize();
-		[DllImport(DLL)] protected static extern int MlpAddLicenseA(string license);
-		[DllImport(DLL)] protected static extern void MlpShowLicenseInfo();
-		[DllImport(DLL)] protected static extern int MlpLicenseInfoStrA(StringBuilder info, int size);
-		[DllImport(DLL)] protected static extern int MlpGetLicenseError();
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpLoadInitFileW(string fileName);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpLoadInitDataW(string xmlData, int dataLen);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpOpenDocW(string fileName, string password);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpOpenDoc0W(string fileName, string ownerPassword, string userPassword);
-		[DllImport(DLL)] protected static extern int MlpOpenNewDoc(int width, int height, int rotate, IntPtr reserved);
-		[DllImport(DLL)] protected static extern int MlpOpenMemDocA(byte[] data, uint len, string password);
-		[DllImport(DLL)] protected static extern int MlpOpenMemDoc0A(byte[] data, uint len, string ownerPassword, string userPassword);
-		[DllImport(DLL)] protected static extern void MlpCloseDoc();
-		[DllImport(DLL)] protected static extern int MlpPageCount();
-		[DllImport(DLL)] protected static extern int MlpUseCMS();
-		[DllImport(DLL)] protected static extern int MlpUnuseCMS();
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetRGBProfileW(string fileName);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetCMYKProfileW(string fileName);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetGrayProfileW(string fileName);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpCreatePictW(int pageNumber, string outputFilePath);
-		[DllImport(DLL)] protected static extern int MlpGetDocumentInfo(int opt, out int data);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpGetDocumentInfo(int opt, StringBuilder data);
-		[DllImport(DLL)] protected static extern int MlpGetLibraryInfo(int opt, out int data);
-		[DllImport(DLL)] protected static extern int MlpGetPicturePixel(int pageNum, out int x, out int y);
-		[DllImport(DLL)] protected static extern int MlpGetPicturePixelX(int pageNum);
-		[DllImport(DLL)] protected static extern int MlpGetPicturePixelY(int pageNum);
-		[DllImport(DLL)] protected static extern int MlpSetPicture(int opt);
-		[DllImport(DLL, EntryPoint = "MlpSetPictureInt")] protected static extern int MlpSetPicture(int opt, int val);
-		[DllImport(DLL, EntryPoint = "MlpSetPictureDouble")] protected static extern int MlpSetPicture(int opt, double val);
-		[DllImport(DLL, EntryPoint = "MlpSetPictureInt2")] protected static extern int MlpSetPicture(int opt, int val1, int val2);
-		[DllImport(DLL, EntryPoint = "MlpSetPictureCallback")] static extern int MlpSetPictureCallback(int opt, verboseCallback cb);
-		[DllImport(DLL)] protected static extern int MlpSetPictureRGB();
-		[DllImport(DLL)] protected static extern int MlpSetPictureCMYK();
-		[DllImport(DLL)] protected static extern int MlpSetPictureGray();
-		[DllImport(DLL)] protected static extern int MlpSetPictureDither();
-		[DllImport(DLL)] protected static extern int MlpSetPictureBW();
-		[DllImport(DLL)] protected static extern int MlpSetPictureTransparent();
-		[DllImport(DLL)] protected static extern int MlpSetPictureUntransparent();
-		[DllImport(DLL)] protected static extern int MlpGetPageRotation(int pageNum, out int rotate);
-		[DllImport(DLL)] protected static extern int MlpGetPageBoundary(int pageNum, int kind, out float userUnit, out float left, out float bottom, out float right, out float top);
-		[DllImport(DLL)] protected static extern int MlpGetPageRawBoundary(int pageNum, int kind, out float userUnit, out float left, out float bottom, out float right, out float top);
-		[DllImport(DLL)] protected static extern int MlpMemoryState(out ulong load, out ulong total, out ulong avail);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetStampFileW(string filePath);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetStampDataW(string data, UInt32 length);
-		[DllImport(DLL)] protected static extern int MlpPaintStamp();
-		[DllImport(DLL)] protected static extern int MlpResetStamp();
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpPaintStampNameW(string name);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpPaintStampNamePosW(string name, float xPos, float yPos);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpPaintStampFileW(string filePath);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpPaintStampDataW(string data, UInt32 length);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetStampSingleFileW(string filePath);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSetStampSingleDataW(string data, UInt32 length);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpPaintStampSingleFileW(string filePath);
-		[DllImport(DLL, CharSet = CharSet.Unicode)] protected static extern int MlpSavePDFW(string filePath);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpInitializeA(string license);
+		[DllImport("PdfStructure.dll")]
+		protected static extern void MlpUninitialize();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpAddLicenseA(string license);
+		[DllImport("PdfStructure.dll")]
+		protected static extern void MlpShowLicenseInfo();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpLicenseInfoStrA(StringBuilder info, int size);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpGetLicenseError();
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpLoadInitFileW(string fileName);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpLoadInitDataW(string xmlData, int dataLen);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpOpenDocW(string fileName, string password);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpOpenDoc0W(string fileName, string ownerPassword, string userPassword);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpOpenNewDoc(int width, int height, int rotate, IntPtr reserved);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpOpenMemDocA(byte[] data, uint len, string password);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpOpenMemDoc0A(byte[] data, uint len, string ownerPassword, string userPassword);
+		[DllImport("PdfStructure.dll")]
+		protected static extern void MlpCloseDoc();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpPageCount();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpUseCMS();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpUnuseCMS();
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpSetRGBProfileW(string fileName);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpSetCMYKProfileW(string fileName);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpSetGrayProfileW(string fileName);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpCreatePictW(int pageNumber, string outputFilePath);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpGetDocumentInfo(int opt, out int data);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpGetDocumentInfo(int opt, StringBuilder data);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpGetLibraryInfo(int opt, out int data);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpGetPicturePixel(int pageNum, out int x, out int y);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpGetPicturePixelX(int pageNum);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpGetPicturePixelY(int pageNum);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpSetPicture(int opt);
+		[DllImport("PdfStructure.dll", EntryPoint = "MlpSetPictureInt")]
+		protected static extern int MlpSetPicture(int opt, int val);
+		[DllImport("PdfStructure.dll", EntryPoint = "MlpSetPictureDouble")]
+		protected static extern int MlpSetPicture(int opt, double val);
+		[DllImport("PdfStructure.dll", EntryPoint = "MlpSetPictureInt2")]
+		protected static extern int MlpSetPicture(int opt, int val1, int val2);
+		[DllImport("PdfStructure.dll", EntryPoint = "MlpSetPictureCallback")]
+		static extern int MlpSetPictureCallback(int opt, verboseCallback cb);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpSetPictureRGB();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpSetPictureCMYK();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpSetPictureGray();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpSetPictureDither();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpSetPictureBW();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpSetPictureTransparent();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpSetPictureUntransparent();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpGetPageRotation(int pageNum, out int rotate);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpGetPageBoundary(int pageNum, int kind, out float userUnit, out float left, out float bottom, out float right, out float top);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpGetPageRawBoundary(int pageNum, int kind, out float userUnit, out float left, out float bottom, out float right, out float top);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpMemoryState(out ulong load, out ulong total, out ulong avail);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpSetStampFileW(string filePath);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpSetStampDataW(string data, UInt32 length);
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpPaintStamp();
+		[DllImport("PdfStructure.dll")]
+		protected static extern int MlpResetStamp();
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpPaintStampNameW(string name);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpPaintStampNamePosW(string name, float xPos, float yPos);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpPaintStampFileW(string filePath);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpPaintStampDataW(string data, UInt32 length);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpSetStampSingleFileW(string filePath);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpSetStampSingleDataW(string data, UInt32 length);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpPaintStampSingleFileW(string filePath);
+		[DllImport("PdfStructure.dll", CharSet = CharSet.Unicode)]
+		protected static extern int MlpSavePDFW(string filePath);
 
 		protected static int MlpSetPicture(int opt, verboseCallback cb)
 		{

@@ -448,17 +448,13 @@ int MlpGetPageRotation(int n, int *rotate)
 	return MLP_NO_ERROR;
 }
 
-static pdf_obj *box_names[5];
-
 /* The box as the page (or its parents) writes it; with effective set, missing boxes take their defaults. */
 static int page_box(pdf_obj *page, int kind, int effective, fz_rect *r)
 {
-	pdf_obj *box;
+	pdf_obj *names[] = { PDF_NAME(MediaBox), PDF_NAME(CropBox), PDF_NAME(BleedBox), PDF_NAME(TrimBox), PDF_NAME(ArtBox) }, *box;
 	if (kind < 0 || kind > 4)
 		return MLP_INVALID_ARG_VALUE;
-	box_names[0] = PDF_NAME(MediaBox); box_names[1] = PDF_NAME(CropBox); box_names[2] = PDF_NAME(BleedBox);
-	box_names[3] = PDF_NAME(TrimBox); box_names[4] = PDF_NAME(ArtBox);
-	box = pdf_dict_get_inheritable(ctx, page, box_names[kind]);
+	box = pdf_dict_get_inheritable(ctx, page, names[kind]);
 	if (pdf_is_array(ctx, box))
 		*r = pdf_to_rect(ctx, box);
 	else if (!effective)

@@ -327,6 +327,8 @@ void MlpCloseDoc(void)
 	ExnClosePage();
 	pdf_drop_document(ctx, doc);
 	doc = NULL;
+	free(doc_text);
+	doc_text = NULL;
 }
 
 int MlpPageCount(void)

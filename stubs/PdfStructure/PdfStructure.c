@@ -1234,6 +1234,9 @@ static struct exn_path path_record;
 static struct exn_pict pict_record;
 static fz_pixmap *pict_pixmap;
 static const struct exn_color no_color = { 0 };
+/* Before any object: black in DeviceGray, width 1, miter limit 10, butt cap, miter join, solid. */
+static struct exn_color default_fill = { 3 };
+static struct exn_line default_line = { 1, 10 };
 
 static struct exn_color color_of(fz_colorspace *cs, const float *v)
 {
@@ -1262,9 +1265,8 @@ static struct exn_line line_of(const fz_stroke_state *st)
 
 static void reset_in_force(void)
 {
-	static const struct exn_line solid = { 1, 10 };
-	in_force_fill = in_force_stroke = (struct exn_color){ 3 };
-	in_force_line = solid;
+	in_force_fill = in_force_stroke = default_fill;
+	in_force_line = default_line;
 	last_filled = NULL;
 }
 
@@ -1625,9 +1627,6 @@ int ExnGetContentsDrawMode(void)
 	struct object *o = current_object();
 	return o ? o->mode : 0;
 }
-
-static struct exn_color default_fill = { 3 };
-static struct exn_line default_line = { 1, 10 };
 
 void *ExnGetGStateFillColorCsp(void) { return current_object() ? &current_object()->fill : &default_fill; }
 void *ExnGetGStateStrokeColorCsp(void) { return current_object() ? &current_object()->stroke : &default_fill; }

@@ -21,7 +21,7 @@ enum {
 	MLP_ALREADY_OPENED = -5, MLP_FILE_OPEN_ERROR = -6, MLP_FILE_IS_NOT_PDF = -7, MLP_FILE_NOT_DECRYPTED = -8,
 	MLP_FILE_NOT_OPENED = -9, MLP_FILE_COULDNT_CREATE = -10, MLP_PDF_PARSE_ERROR = -11, MLP_PDF_HAS_NOT_PAGE = -12,
 	MLP_INVALID_PAGE_NUMBER = -13, MLP_INVALID_RESOLUTION = -14, MLP_INVALID_QUALITY = -15, MLP_NO_OUTPUT_FILE = -16,
-	MLP_TOO_LARGE_PIXEL = -17, MLP_INVALID_CANVAS_SIZE = -21, MLP_INVALID_ARG_VALUE = -22,
+	MLP_TOO_LARGE_PIXEL = -17, MLP_MEMORY_ERROR = -20, MLP_INVALID_CANVAS_SIZE = -21, MLP_INVALID_ARG_VALUE = -22,
 	MLP_INVALID_PICTURE_TYPE = -23, MLP_INVALID_CMD = -24, MLP_NO_DATA = -25, MLP_INVALID_DATA = -30,
 	MLP_NO_LICENSE_KEY = -31, MLP_COLOR_PROFILE_NOT_FOUND = -36, MLP_INVALID_VER_COLOR_PROFILE = -37,
 	MLP_INVALID_COLOR_PROFILE = -38, MLP_CMS_IS_UNUSED = -62,
@@ -80,7 +80,7 @@ int MlpInitializeA(const char *key)
 		return MLP_ALREADY_INITIALIZED;
 	ctx = fz_new_context(NULL, NULL, FZ_STORE_DEFAULT);
 	if (!ctx)
-		return -20;
+		return MLP_MEMORY_ERROR;
 	fz_register_document_handlers(ctx);
 	initialized = 1;
 	return MLP_NO_ERROR;
@@ -265,9 +265,12 @@ static int open_file(const char *path, const char *pw1, const char *pw2)
 
 static int open_file_w(const uint16_t *path, const uint16_t *pw1, const uint16_t *pw2)
 {
-	char *p = utf8(path, -1), *a = utf8(pw1, -1), *b = utf8(pw2, -1);
+	char *p, *a, *b;
 	int ret;
 	NEED_INIT();
+	p = utf8(path, -1);
+	a = utf8(pw1, -1);
+	b = utf8(pw2, -1);
 	ret = doc ? MLP_ALREADY_OPENED : open_file(p, a, b);
 	free(p); free(a); free(b);
 	return ret;
@@ -299,6 +302,7 @@ int MlpOpenMemDocA(const unsigned char *data, unsigned len, const char *pwd)
 int MlpOpenNewDoc(int w, int h, int rotate, void *reserved)
 {
 	pdf_document *d = NULL;
+	pdf_obj *page = NULL;
 	NEED_INIT();
 	if (doc)
 		return MLP_ALREADY_OPENED;
@@ -307,13 +311,18 @@ int MlpOpenNewDoc(int w, int h, int rotate, void *reserved)
 	if (rotate % 90)
 		return MLP_INVALID_ARG_VALUE;
 	fz_var(d);
+	fz_var(page);
 	fz_try(ctx) {
 		d = pdf_create_document(ctx);
-		pdf_insert_page(ctx, d, -1, pdf_add_page(ctx, d, fz_make_rect(0, 0, w, h), rotate, NULL, NULL));
+		page = pdf_add_page(ctx, d, fz_make_rect(0, 0, w, h), rotate, NULL, NULL);
+		pdf_insert_page(ctx, d, -1, page);
+	}
+	fz_always(ctx) {
+		pdf_drop_obj(ctx, page);
 	}
 	fz_catch(ctx) {
 		pdf_drop_document(ctx, d);
-		return -20;
+		return MLP_MEMORY_ERROR;
 	}
 	doc = d;
 	doc_needs_password = glyph_not_found = 0;
@@ -623,10 +632,11 @@ static int load_init(const char *text, size_t len)
 
 int MlpLoadInitFileW(const uint16_t *path)
 {
-	char *p = utf8(path, -1), *text;
+	char *p, *text;
 	size_t len = 0;
 	int ret;
 	NEED_INIT();
+	p = utf8(path, -1);
 	text = read_file(p, &len);
 	ret = load_init(text, len);
 	free(text);
@@ -636,9 +646,10 @@ int MlpLoadInitFileW(const uint16_t *path)
 
 int MlpLoadInitDataW(const uint16_t *xml, int len)
 {
-	char *text = utf8(xml, len);
+	char *text;
 	int ret;
 	NEED_INIT();
+	text = utf8(xml, len);
 	ret = load_init(text, text ? strlen(text) : 0);
 	free(text);
 	return ret;
@@ -802,11 +813,12 @@ int MlpUnuseCMS(void)
 
 static int set_profile(const uint16_t *path, int which, const char *space)
 {
-	char *p = utf8(path, -1), *data;
+	char *p, *data;
 	size_t len = 0;
 	cmsHPROFILE h = NULL;
 	int ret = MLP_INVALID_COLOR_PROFILE;
 	NEED_INIT();
+	p = utf8(path, -1);
 	data = read_file(p, &len);
 	free(p);
 	if (!data)
@@ -1103,9 +1115,10 @@ int MlpPaintStamp(void)
 
 static int paint_named(const uint16_t *name, const float *pos)
 {
-	char *s = utf8(name, -1);
+	char *s;
 	int ret;
 	NEED_DOC();
+	s = utf8(name, -1);
 	ret = !stamps.n ? MLP_NO_DATA : paint_stamps(&stamps, s ? s : "", pos);
 	free(s);
 	return ret;
@@ -1169,10 +1182,11 @@ int MlpPaintStampSingleFileW(const uint16_t *path)
 
 int MlpSavePDFW(const uint16_t *path)
 {
-	char *p = utf8(path, -1);
+	char *p;
 	pdf_write_options opts = pdf_default_write_options;
 	int ret = MLP_NO_ERROR;
 	NEED_DOC();
+	p = utf8(path, -1);
 	fz_try(ctx)
 		pdf_save_document(ctx, doc, p ? p : "", &opts);
 	fz_catch(ctx)

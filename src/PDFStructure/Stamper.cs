@@ -288,7 +288,7 @@ namespace TalvoDor.PDFStructure {
 
 			// The first call selects the item, the next returns the needed length, and the last
 			// fills a buffer of that size. If the length is below 1, the result is an empty string
-			// together with the code of the call before.
+			// together with the code of the select call when it failed, else of the length call.
 			int ret = MlpGetDocumentInfo((int)opt, out length);
 			if (ret == 0) ret = MlpGetDocumentInfo(1217, out length);
 			if(length < 1) {

@@ -44,9 +44,7 @@ namespace TalvoDor.PDFStructure {
         /// </summary>
         private void verbose_callback_internal(IntPtr ptr)
         {
-            IntPtr buf = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(StampInfo_internal)));
             StampInfo_internal si1 = (StampInfo_internal)Marshal.PtrToStructure(ptr, typeof(StampInfo_internal));
-            Marshal.FreeCoTaskMem(buf);
             StampInfo si2 = new StampInfo();
             si2.page_num = si1.page_num;
             si2.page_rotate = si1.page_rotate;

@@ -44,18 +44,18 @@ namespace TalvoDor.PDFStructure {
         /// </summary>
         private void verbose_callback_internal(IntPtr ptr)
         {
-            StampInfo_internal si1 = (StampInfo_internal)Marshal.PtrToStructure(ptr, typeof(StampInfo_internal));
-            StampInfo si2 = new StampInfo();
-            si2.page_num = si1.page_num;
-            si2.page_rotate = si1.page_rotate;
-            si2.page = new StampBoundary(si1.page_x, si1.page_y, si1.page_w, si1.page_h);
-            si2.stamp_name = si1.stamp_name;
+            StampInfo_internal native = (StampInfo_internal)Marshal.PtrToStructure(ptr, typeof(StampInfo_internal));
+            StampInfo info = new StampInfo();
+            info.page_num = native.page_num;
+            info.page_rotate = native.page_rotate;
+            info.page = new StampBoundary(native.page_x, native.page_y, native.page_w, native.page_h);
+            info.stamp_name = native.stamp_name;
             // The native layer value is offset by 13 from StampLayer, so a native 13 becomes
             // StampLayer value 0 and 15 becomes 2. The offset must match the native numbering or
             // layers will be misreported.
-            si2.stamp_layer = (StampLayer)(si1.stamp_layer - 13);
-            si2.stamp = new StampBoundary(si1.stamp_x, si1.stamp_y, si1.stamp_w, si1.stamp_h);
-            VerboseCallback(si2);
+            info.stamp_layer = (StampLayer)(native.stamp_layer - 13);
+            info.stamp = new StampBoundary(native.stamp_x, native.stamp_y, native.stamp_w, native.stamp_h);
+            VerboseCallback(info);
         }
 
         /// <summary>

@@ -482,7 +482,7 @@ namespace TalvoDor.PDFStructure {
                 case PictureOpt.XY_PIXEL_SIZE_MEM:
                     return MlpSetPicture((int)opt, val1, val2);
                 default:
-                    return -24;
+                    return (int)error.MLP_INVALID_CMD;
             }
         }
 

@@ -464,7 +464,7 @@ namespace TalvoDor.PdfExtractorN
 				text.chars[i] = (TExnChar)Marshal.PtrToStructure(srcText.chars, typeof(TExnChar));
 				// Only the local marshalled copy's pointer is advanced; native memory is not
 				// changed.
-				srcText.chars = (IntPtr)srcText.chars + Marshal.SizeOf(typeof(TExnChar));
+				srcText.chars = srcText.chars + Marshal.SizeOf(typeof(TExnChar));
 			}
 
 			return text;
